@@ -467,11 +467,11 @@ namespace SmsServer
             {
                 switch ((NetworkStatusValues)status)
                 {
-                    case NetworkStatusValues.OK:
+                    case NetworkStatusValues.Registered:
                         ((ISmsSender)sender).SendEnabled = true;
                         m_logger.LogEvents(new LogInformationEvent("Il gateway " + sender.ToString() + " - " + ((NewModemSmsGateway)sender).Port.PortName + " è registrato alla rete ed è stato abilitato"));
                         break;
-                    case NetworkStatusValues.KO:
+                    case NetworkStatusValues.Unregistered:
                         ((ISmsSender)sender).SendEnabled = false;
                         m_logger.LogEvents(new LogWarningEvent("Il gateway " + sender.ToString() + " - " + ((NewModemSmsGateway)sender).Port.PortName + " non è registrato alla rete ed è stato disabilitato"));
                         break;
@@ -485,7 +485,7 @@ namespace SmsServer
 
             // Only the transition to KO with the link still connected triggers a restart; every
             // other combination is ignored.
-            if ((ModemStatusValues)status == ModemStatusValues.KO && gateway.ModemLinkStatus == LinkStatusValues.Connected)
+            if ((ModemStatusValues)status == ModemStatusValues.KO && gateway.ModemLinkStatus == ModemLinkStatusValues.Connected)
             {
                 m_logger.LogEvents(new LogNormalErrorEvent("Il gateway " + sender.ToString() + " - " + ((NewModemSmsGateway)sender).Port.PortName + " è morto."));
                 if (RefreshGateway(ref gateway))

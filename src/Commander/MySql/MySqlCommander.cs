@@ -163,7 +163,7 @@ namespace SmsServer.Commander.MySql
                         reader.ReadDateTimeSecure("data"),
                         new PhoneNumber(reader.ReadString("mittente")),
                         new PhoneNumber(reader.ReadString("destinatario")),
-                        (EntitySms.Priority)reader.ReadByte("priorita"),
+                        reader.ReadByte("priorita"),
                         EntitySms.TipoSms.In_Uscita, reader.ReadBool("flash")));
                 }
 
