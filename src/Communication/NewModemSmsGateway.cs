@@ -680,6 +680,10 @@ namespace SmsServer.Communication
                         {
                             throw new ResponseTimeoutException(atCommand);
                         }
+                        if (m_ReceivedResponse is AT_ERROR)
+                        {
+                            throw new ATErrorReceivedException(atCommand, m_ReceivedResponse);
+                        }
                     }
                     else
                     {
@@ -843,6 +847,10 @@ namespace SmsServer.Communication
             else if (UnsolicitedCommand is AT_CUSD)
             {
                 CUSD_Received((AT_CUSD)UnsolicitedCommand);
+            }
+            else if (UnsolicitedCommand is AT_RING)
+            {
+                RING_Received((AT_RING)UnsolicitedCommand);
             }
         }
 

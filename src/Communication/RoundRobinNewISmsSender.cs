@@ -149,6 +149,7 @@ namespace SmsServer.Communication
                         modem.Start();
                         m_BlackList.Remove(modem);
                         AddGateway(modem);
+                        CheckModemStatus();
                         m_Logger.LogEvents(new LogInformationEvent("Il gateway " + modem.ModemID + " è stato spostato nella whitelist"));
                     }
                     catch (Exception)
