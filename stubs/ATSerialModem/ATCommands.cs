@@ -106,32 +106,31 @@ namespace ATSerialModem.ATCommands
             : base("AT+CNMI=" + (int)mode + "," + (int)mt + "," + (int)bm + "," + (int)ds) { }
     }
 
-    public class AT_CIMI : AOutboundATCommand
+    /// <summary>
+    /// Un comando la cui risposta è un numero su una riga (IMSI, IMEI).
+    /// </summary>
+    public abstract class ANumberQuery : AOutboundATCommand
     {
-        public ulong IMSI { get; private set; }
-        public AT_CIMI() : base("AT+CIMI") { }
+        protected ulong Number;
+
+        protected ANumberQuery(string command) : base(command) { }
 
         protected override bool Keep(string line)
         {
-            ulong imsi;
-            if (!ulong.TryParse(line, out imsi)) return false;
-            IMSI = imsi;
-            return true;
+            return ulong.TryParse(line, out Number);
         }
     }
 
-    public class AT_GSN : AOutboundATCommand
+    public class AT_CIMI : ANumberQuery
     {
-        public ulong IMEI { get; private set; }
-        public AT_GSN() : base("AT+CGSN") { }
+        public ulong IMSI { get { return Number; } }
+        public AT_CIMI() : base("AT+CIMI") { }
+    }
 
-        protected override bool Keep(string line)
-        {
-            ulong imei;
-            if (!ulong.TryParse(line, out imei)) return false;
-            IMEI = imei;
-            return true;
-        }
+    public class AT_GSN : ANumberQuery
+    {
+        public ulong IMEI { get { return Number; } }
+        public AT_GSN() : base("AT+CGSN") { }
     }
 
     public class AT_CGMM : AOutboundATCommand
