@@ -23,7 +23,6 @@ namespace SmsServer.Utility.Web
         public enum State { Stopped, Stopping, Starting, Started }
 
         private HttpListener m_listener;
-        private Thread m_thread;
 
         public State RunState { get; private set; }
 
@@ -40,9 +39,9 @@ namespace SmsServer.Utility.Web
         {
             RunState = State.Starting;
             m_listener.Start();
-            m_thread = new Thread(Listen);
-            m_thread.IsBackground = true;
-            m_thread.Start();
+            Thread thread = new Thread(Listen);
+            thread.IsBackground = true;
+            thread.Start();
             RunState = State.Started;
         }
 
