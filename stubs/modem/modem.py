@@ -101,7 +101,7 @@ class Modem:
         if os.path.lexists(port):
             os.unlink(port)
         os.symlink(os.ttyname(self.slave), port)
-        self.buffer, self.pdu_length = '', None
+        self.buffer, self.typed, self.pdu_length = '', '', None
         self.mt, self.clip, self.creg = 0, 0, 0
         self.stored, self.next_index, self.reference = {}, 1, 0
 
@@ -183,11 +183,14 @@ class Modem:
         while True:
             for source in select.select(inputs, [], [])[0]:
                 if source is sys.stdin:
-                    line = sys.stdin.readline()
-                    if line:
-                        self.from_user(line)
-                    else:
+                    # os.read, not readline: lines typed together all arrive at once
+                    data = os.read(sys.stdin.fileno(), 4096).decode()
+                    if not data:
                         inputs.remove(sys.stdin)
+                    self.typed += data
+                    while '\n' in self.typed:
+                        line, self.typed = self.typed.split('\n', 1)
+                        self.from_user(line)
                 else:
                     self.from_server(os.read(self.master, 4096))
 
