@@ -194,12 +194,17 @@ namespace SmsServer
                     quintetta.SendComplete(quartetta, count);
 
                 }
-                catch (InvalidOperationException)
+                catch (InvalidOperationException e)
                 {
                     // Recomputes the gate: with an empty queue or a round robin that is not OK the
-                    // event is reset, so workers block instead of looping on the exception.
+                    // event is reset, so workers block instead of looping on the exception. An SMS
+                    // already dequeued failed in the send or in SendComplete, and its commander is
+                    // told so.
                     CheckSendAvailable();
-                    Console.WriteLine("Impossibile effettuare il dequeue!");
+                    if (quartetta != null)
+                        quintetta.SendFailed(quartetta, FailureCause.Unknown, e);
+                    else
+                        Console.WriteLine("Impossibile effettuare il dequeue!");
                 }
                 catch (NoNetworkRegistrationException e)
                 {
@@ -339,13 +344,13 @@ namespace SmsServer
                 }
                 catch (Exception e)
                 {
-                    m_logger.LogEvents(new LogNormalErrorEvent("Impossibile avviare il seguente gateway receiver " + gwR.ToString() + " - " + ((NewModemSmsGateway)gwR).Port.PortName, e));
+                    m_logger.LogEvents(new LogNormalErrorEvent("Impossibile avviare il seguente gateway receiver " + gwR.ToString() + " - " + (gwR as NewModemSmsGateway)?.Port.PortName, e));
                     m_receiverGateways.Remove(gwR);
                     // Remove shifts later items down, and this step makes up for it. Example: a
                     // failure at index 1 of 3 sets gwRPos to 0, and the loop increment revisits
                     // index 1, which now holds the former index 2.
                     gwRPos--;
-                    mail.Send("Impossibile avviare il seguente gateway receiver " + gwR.ToString() + " - " + ((NewModemSmsGateway)gwR).Port.PortName);
+                    mail.Send("Impossibile avviare il seguente gateway receiver " + gwR.ToString() + " - " + (gwR as NewModemSmsGateway)?.Port.PortName);
                 }
             }
 

@@ -76,9 +76,10 @@ namespace SmsServer.Configuration
         /// </summary>
         public void ReadConfiguration()
         {
+            XmlTextReader reader = null;
             try
             {
-                XmlTextReader reader = new XmlTextReader(this.m_xmlFilePath);
+                reader = new XmlTextReader(this.m_xmlFilePath);
                 // A null resolver keeps the reader from fetching external resources such as DTDs.
                 reader.XmlResolver = null;
                 while (reader.Read())
@@ -109,21 +110,23 @@ namespace SmsServer.Configuration
             }
             catch (Exception e)
             {
+                if (reader != null)
+                    reader.Close();
                 throw new CannotReadConfigFileException("Impossibile leggere il file di configurazione " + m_xmlFilePath, e);
             }
         }
 
         /// <summary>
         /// Remembers the start tag's name and reads until the next node with that name, normally
-        /// its end tag. Each child element is added as name and text, so whitespace-separated
+        /// its end tag. Each child element is added as name and text, so
         /// &lt;Sim&gt;&lt;ID&gt;1&lt;/ID&gt;&lt;Number&gt;x&lt;/Number&gt;&lt;/Sim&gt; gives {ID:
-        /// "1", Number: "x"}. A repeated child name makes Hashtable.Add throw ArgumentException.
+        /// "1", Number: "x"}, with or without whitespace between the elements. A repeated child
+        /// name makes Hashtable.Add throw ArgumentException.
         /// </summary>
         private Hashtable GetNodeConf(ref XmlTextReader xml)
         {
             Hashtable conf = new Hashtable();
             string name = xml.Name;
-            xml.Read();
             while (xml.Read() && xml.Name != name)
             {
                 XmlNodeType TNode = xml.NodeType;

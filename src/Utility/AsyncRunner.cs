@@ -64,9 +64,13 @@ namespace SmsServer.Utility
             futureThread.Name = "Async runner " + function.Method.Name;
             Timer tmr = new Timer(TimerTick, futureThread, timeout, timeout);
             MethodContainer container = new MethodContainer(function, parameter, futureThread, tmr);
-            futureThread.Start(container);
+            // Il thread toglie sé stesso dal dizionario sotto lo stesso lock, quindi solo dopo l'Add
+            lock (m_Threads)
+            {
+                futureThread.Start(container);
 
-            m_Threads.Add(futureThread, tmr);
+                m_Threads.Add(futureThread, tmr);
+            }
         }
 
         private void TimerTick(object state)
@@ -96,6 +100,8 @@ namespace SmsServer.Utility
             }
             catch (ThreadAbortException)
             {
+                // Senza ResetAbort l'eccezione ripartirebbe a fine catch e salterebbe la pulizia qui sotto
+                Thread.ResetAbort();
                 if (ErrorReceived != null)
                 {
                     ErrorReceived(mc.FunctionParameter, new TimeoutException());
@@ -123,7 +129,10 @@ namespace SmsServer.Utility
                 tmr.Change(Timeout.Infinite, Timeout.Infinite);
                 tmr.Dispose();
 
-                m_Threads.Remove(Thread.CurrentThread);
+                lock (m_Threads)
+                {
+                    m_Threads.Remove(Thread.CurrentThread);
+                }
             }
             catch (Exception)
             {
@@ -132,7 +141,11 @@ namespace SmsServer.Utility
 
         public void Dispose()
         {
-            Thread[] threads = m_Threads.Keys.ToArray();
+            Thread[] threads;
+            lock (m_Threads)
+            {
+                threads = m_Threads.Keys.ToArray();
+            }
 
             for (int i = 0; i < threads.Length; i++)
             {

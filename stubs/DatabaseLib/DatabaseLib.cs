@@ -89,6 +89,15 @@ namespace DatabaseLib
             return m_table.Rows[m_row][column];
         }
 
+        /// <summary>
+        /// Rilascia le righe caricate: dopo Close il reader non si legge più.
+        /// </summary>
+        public void Close()
+        {
+            m_table.Dispose();
+            m_table = null;
+        }
+
         public string ReadString(string column)
         {
             return Convert.ToString(Value(column));

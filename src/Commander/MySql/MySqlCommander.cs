@@ -141,7 +141,8 @@ namespace SmsServer.Commander.MySql
                 m_logger.LogEvents(new LogFatalErrorEvent("Errore durante il controllo di nuovi sms da inviare:" + ex.Message.ToString(), ex));
             }
 
-            m_tmrCheckTable.Start();
+            if (m_status == CommanderStatusValues.Started)
+                m_tmrCheckTable.Start();
         }
         #endregion
 
@@ -150,11 +151,12 @@ namespace SmsServer.Commander.MySql
         private List<EntitySms> LeggiMessaggiDaInviare()
         {
             List<EntitySms> sms = new List<EntitySms>(1);
+            SmartDataReader reader = null;
 
             try
             {
                 //ottiene sms da inviare                
-                SmartDataReader reader = m_db.GetSmartReader(m_sqlqinuscita);
+                reader = m_db.GetSmartReader(m_sqlqinuscita);
 
                 while (reader.Read())
                 {
@@ -172,6 +174,11 @@ namespace SmsServer.Commander.MySql
             {
                 m_logger.LogEvents(new LogFatalErrorEvent("Errore durante la lettura di nuovi messaggi da inviare", ex));
                 throw ex;
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
             }
 
             return sms;

@@ -49,6 +49,8 @@ namespace SmsServer.Commander.Web
                 }
                 catch (WebException w)
                 {
+                    if (w.Response != null)
+                        w.Response.Close();//Anche la risposta di errore va chiusa
                     m_logger.LogEvents(new LogNormalErrorEvent("L'url " + url + " non è raggiungibile. sms.ID=" + sms.ID + ". Errore=" + w.Message.ToString(), w));
                 }
                 catch (Exception ex)

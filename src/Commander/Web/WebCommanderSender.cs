@@ -139,7 +139,7 @@ namespace SmsServer.Commander.Web
 							t = new Timer(t_callback, new object[] { entitySms, response }, Timeout, System.Threading.Timeout.Infinite);
 						}
 						m_sms_request_hash_mutex.WaitOne();
-						m_sms_request_hash.Add(entitySms.ObjectGuid, new object[] { response, t });
+						m_sms_request_hash[entitySms.ObjectGuid] = new object[] { response, t };
 						m_sms_request_hash_mutex.ReleaseMutex();
 						m.BeginInvoke(this, entitySms, null, null);
 					}
@@ -147,6 +147,8 @@ namespace SmsServer.Commander.Web
 						m.BeginInvoke(this, entitySms, null, null);
 				}
 			}
+			else if (response != null)
+				SendHttpResponse(response, HttpStatusCode.InternalServerError, "errore invio sms: nessun gateway in ascolto.");
 		}
 
 		private void SendTimeout(object state)
@@ -249,7 +251,8 @@ namespace SmsServer.Commander.Web
 			m_sms_request_hash_mutex = new Mutex();
 			server = new WebServer(m_urlListen);            
 			server.IncomingRequest += new EventHandler<HttpRequestEventArgs>(server_IncomingRequest);
-			Timeout = int.MaxValue;
+			if (Timeout <= 0)
+				Timeout = int.MaxValue;
 			server.Start();
 		}
 

@@ -11,6 +11,6 @@ namespace SmsServer.Configuration.Exceptions
 		/// <summary>
 		/// Inizializza una nuova istanza della classe.
 		/// </summary>
-		public CannotReadConfigFileException(string message, Exception inner): base("Impossibile leggere la configurazione", inner) { }
+		public CannotReadConfigFileException(string message, Exception inner): base(message, inner) { }
 	}
 }

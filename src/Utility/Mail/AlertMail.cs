@@ -56,6 +56,7 @@ namespace SmsServer.Utility.Mail
                     {
                         client.Credentials = new NetworkCredential(username, password);
                     }
+                    client.SendCompleted += delegate { client.Dispose(); };
                     client.SendAsync(from, to, subject, _body, "MSG" + token.ToString());
                 }
 
@@ -80,6 +81,7 @@ namespace SmsServer.Utility.Mail
                     {
                         client.Credentials = new NetworkCredential(username, password);
                     }
+                    client.SendCompleted += delegate { client.Dispose(); };
                     client.SendAsync(from, to, _subject, _body, "MSG" + token.ToString());
                 }
 
