@@ -113,6 +113,10 @@ namespace SmsServer.Communication
         /// </summary>
         private object m_ModemStatusSync = new object();
         /// <summary>
+        /// The object used to send one AT command at a time
+        /// </summary>
+        private object m_SendATCommandSync = new object();
+        /// <summary>
         /// Represent the operational mode of the modem during the receiving of the sms
         /// </summary>
         private ReceiveSmsMode m_ReceiveSmsMode = ReceiveSmsMode.DIRECT_FOWARD;
@@ -440,6 +444,8 @@ namespace SmsServer.Communication
                 }
                 catch (Exception ex)
                 {
+                    // Releases the port, the timer, the wait event and the runner opened above
+                    Dispose();
                     RaiseStatusChanged(StatusValues.Stopped);
                     RaiseLinkStatusChanged(ModemLinkStatusValues.Disconnected);
                     RaiseModemStatusChanged(ModemStatusValues.KO);
@@ -479,9 +485,10 @@ namespace SmsServer.Communication
 
         public void Dispose()
         {
-            m_tmrCheckModem.Dispose();
-            m_asrUnsolicitedCommands.Dispose();
-            m_modem.Dispose();
+            if (m_tmrCheckModem != null) m_tmrCheckModem.Dispose();
+            if (m_asrUnsolicitedCommands != null) m_asrUnsolicitedCommands.Dispose();
+            if (m_areWaitingForResponse != null) m_areWaitingForResponse.Close();
+            if (m_modem != null) m_modem.Dispose();
         }
 
         #endregion // Public Methods
@@ -661,12 +668,7 @@ namespace SmsServer.Communication
                 this.Stop();
                 throw new ModemNotConnectedException(m_comSettings);
             }
-            if (m_LastSentCommand == null)
-            {
-                m_LastSentCommand = atCommand;
-            }
-
-            lock (m_LastSentCommand)
+            lock (m_SendATCommandSync)
             {
                 try
                 {
@@ -723,7 +725,7 @@ namespace SmsServer.Communication
         /// </summary>
         private void RaiseStatusChanged(StatusValues statusValues)
         {
-            if ((statusValues != m_Status) && (ModemStatusChanged != null))
+            if (statusValues != m_Status)
             {
                 m_Status = statusValues;
                 m_logger.LogEvents(new LogInformationEvent(string.Format("Modem {0}: {1}.", m_comSettings.PortName, statusValues)));
@@ -735,10 +737,11 @@ namespace SmsServer.Communication
         /// </summary>
         private void RaiseLinkStatusChanged(ModemLinkStatusValues modemLinkStatusValues)
         {
-            if ((modemLinkStatusValues != m_ModemLinkStatus) && (ModemLinkStatusChanged != null))
+            if (modemLinkStatusValues != m_ModemLinkStatus)
             {
                 m_ModemLinkStatus = modemLinkStatusValues;
-                ModemLinkStatusChanged(this, modemLinkStatusValues);
+                if (ModemLinkStatusChanged != null)
+                    ModemLinkStatusChanged(this, modemLinkStatusValues);
             }
         }
 
@@ -747,10 +750,11 @@ namespace SmsServer.Communication
         /// </summary>
         private void RaiseNetworkStatusChanged(NetworkStatusValues networkStatusValues)
         {
-            if ((networkStatusValues != m_NetworkStatus) && (NetStatusChanged != null))
+            if (networkStatusValues != m_NetworkStatus)
             {
                 m_NetworkStatus = networkStatusValues;
-                NetStatusChanged(this, networkStatusValues);
+                if (NetStatusChanged != null)
+                    NetStatusChanged(this, networkStatusValues);
             }
         }
 
@@ -761,10 +765,11 @@ namespace SmsServer.Communication
         {
             lock (m_ModemStatusSync)
             {
-                if ((modemStatusValues != m_ModemStatus) && (ModemStatusChanged != null))
+                if (modemStatusValues != m_ModemStatus)
                 {
                     m_ModemStatus = modemStatusValues;
-                    ModemStatusChanged(this, modemStatusValues);
+                    if (ModemStatusChanged != null)
+                        ModemStatusChanged(this, modemStatusValues);
                 }
             }
         }

@@ -148,6 +148,7 @@ namespace SmsServer.Communication
                     {
                         modem.Start();
                         m_BlackList.Remove(modem);
+                        i--;
                         AddGateway(modem);
                         CheckModemStatus();
                         m_Logger.LogEvents(new LogInformationEvent("Il gateway " + modem.ModemID + " è stato spostato nella whitelist"));
@@ -164,7 +165,8 @@ namespace SmsServer.Communication
                     }
                 }
             }
-            m_BlackListTimer.Change(BLACKLIST_TIMEOUT, BLACKLIST_TIMEOUT);
+            if (m_status == StatusValues.Started)
+                m_BlackListTimer.Change(BLACKLIST_TIMEOUT, BLACKLIST_TIMEOUT);
         }
 
         protected void SwitchToBlacklist(ISmsSender sender)
@@ -221,7 +223,7 @@ namespace SmsServer.Communication
         {
             ModemStatusValues likelyStatus = ModemStatusValues.Unknown;
             NetworkStatusValues networkStatus = NetworkStatusValues.Unknown;
-            lock (this)
+            lock (m_WhiteList)
             {
                 foreach (ISmsSender ssender in m_WhiteList)
                 {
@@ -330,8 +332,12 @@ namespace SmsServer.Communication
                 throw new ModemNotReadyException();
             }
 
-            m_WhiteList.Sort(new SmsSenderUsageComparer(MobileNetworkOperatorCode.NoOperator));
-            ISmsSender Gateway = m_WhiteList[0];
+            ISmsSender Gateway;
+            lock (m_WhiteList)
+            {
+                m_WhiteList.Sort(new SmsSenderUsageComparer(MobileNetworkOperatorCode.NoOperator));
+                Gateway = m_WhiteList[0];
+            }
 
             if (Gateway.ModemStatus != ModemStatusValues.OK ||
                 Gateway.NetworkStatus != NetworkStatusValues.Registered)
@@ -397,11 +403,13 @@ namespace SmsServer.Communication
             RaiseStatusChanged(StatusValues.Starting);
             try
             {
-                m_modems_to_start = m_WhiteList.Count;
+                //una copia: un modem che fallisce subito esce dalla whitelist durante il ciclo
+                ISmsSender[] modems = m_WhiteList.ToArray();
+                m_modems_to_start = modems.Length;
 
-                for (int i=0; i < m_WhiteList.Count; i++)
+                for (int i=0; i < modems.Length; i++)
                 {
-                    m_asrModemsStart.AsyncStart(StartModem, m_WhiteList[i]);
+                    m_asrModemsStart.AsyncStart(StartModem, modems[i]);
                 }
 
                 while (m_modems_to_start > 0)
@@ -482,19 +490,21 @@ namespace SmsServer.Communication
 
         private void RaiseModemStatusChanged(ModemStatusValues newState)
         {
-            if (m_RrStatus != newState && ModemStatusChanged != null)
+            if (m_RrStatus != newState)
             {
                 m_RrStatus = newState;
-                ModemStatusChanged(this, newState);
+                if (ModemStatusChanged != null)
+                    ModemStatusChanged(this, newState);
             }
         }
 
         private void RaiseNetworkStatusChanged(NetworkStatusValues lastNetState)
         {
-            if (m_RrNetworkStatus != lastNetState && NetStatusChanged != null)
+            if (m_RrNetworkStatus != lastNetState)
             {
                 m_RrNetworkStatus = lastNetState;
-                NetStatusChanged(this, lastNetState);
+                if (NetStatusChanged != null)
+                    NetStatusChanged(this, lastNetState);
             }
         }
         #endregion
@@ -575,9 +585,10 @@ namespace SmsServer.Communication
             }
 
             bool result;
-            lock (m_WhiteList)
+            //stesso ordine di BlackListCheck, che aggiunge alla whitelist tenendo la blacklist
+            lock (m_BlackList)
             {
-                lock(m_BlackList)
+                lock(m_WhiteList)
                 {
                     result = (m_WhiteList.Remove(item) || m_BlackList.Remove(item));
                 }
