@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using DatabaseLib;
+using SmsServer.Communication;
 using SmsServer.Configuration;
 using Xunit;
 
@@ -141,7 +142,7 @@ namespace SmsServer.Tests
         public readonly NewSmsServer Server;
         private bool m_stopped;
 
-        public Harness(Services services, int modems = 1, string receiveMode = "DIRECT_FOWARD", string extraGateway = "")
+        public Harness(Services services, int modems = 1, string receiveMode = "DIRECT_FOWARD", string extraGateway = "", ISmsSender extraSender = null)
         {
             foreach (string table in new[] { "sms_uscita", "sms_entrata", "numeri_non_autorizzati", "log" })
                 Services.Db.SecureExecuteSQL("TRUNCATE TABLE " + table);
@@ -181,6 +182,7 @@ namespace SmsServer.Tests
             XmlConfigurationReader config = new XmlConfigurationReader(path);
             config.ReadConfiguration();
             Server = new NewSmsServer(config);
+            if (extraSender != null) Server.m_gwnRR.Add(extraSender);
             Server.Start();
         }
 

@@ -47,7 +47,8 @@ namespace SmsServer.Tests
   <Sim>
     <ID>1</ID>
     <Number>3330000000</Number>
-  </Sim>"));
+  </Sim>
+  <Sim><ID>2</ID><Number>3330000002</Number></Sim>"));
             config.ReadConfiguration();
             Assert.Equal("log", config.GlobalSettings["LogTable"]);
             Assert.Equal("", config.GlobalSettings["AlertMailSmtpPassword"]);
@@ -56,6 +57,7 @@ namespace SmsServer.Tests
             SimSettings sim = ConfigReader.GetSims(config.SimConfig)[0];
             Assert.Equal("+393330000000", sim.Number.CompleteNumber);
             Assert.Equal("", sim.CallService);
+            Assert.Equal("2", ConfigReader.GetSims(config.SimConfig)[1].ID);
         }
 
         [Fact]
@@ -106,7 +108,7 @@ namespace SmsServer.Tests
         }
 
         [Fact]
-        public void BadHttpRequestsAreRefused()
+        public void EveryHttpRequestIsAnswered()
         {
             WebCommanderSender sender = new WebCommanderSender(new Uri("http://127.0.0.1:8088/sms/"), 1000, new DummyLogger());
             sender.Start();
@@ -118,11 +120,80 @@ namespace SmsServer.Tests
                     Assert.StartsWith("400 ", answer);
                     Assert.EndsWith("Errore nei parametri", answer);
                 }
+                // A gateway that never answers: the configured timeout answers 500.
+                sender.SendSms += (commander, sms) => { };
+                string timeout = Harness.Get("numero=3331234567&testo=ciao&blocking=1");
+                Assert.StartsWith("500 ", timeout);
+                Assert.EndsWith("timeout di risposta dal gateway.", timeout);
+                // With a second handler that sends, the same request is answered by it.
+                sender.SendSms += (commander, sms) => { sms.SentSimID = 9; commander.SendComplete(sms, 9); };
+                Assert.EndsWith("200 OK: sms inviato con id=9", Harness.Get("numero=3331234567&testo=ciao&blocking=1"));
             }
             finally
             {
                 sender.Stop();
             }
+        }
+
+        [Fact]
+        public void AGatewayAndARoundRobinWorkWithNobodySubscribed()
+        {
+            using (ModemStandIn modem = new ModemStandIn("/tmp/smsserver-test-modem0", Harness.Imsi[0]))
+            {
+                NewModemSmsGateway gateway = (NewModemSmsGateway)ConfigReader.GetGateway(new DummyLogger(), new Hashtable { { "PortName", modem.Port }, { "BaudRate", "115200" } });
+                gateway.Dispose();
+                gateway.Start();
+                Assert.Equal(StatusValues.Started, gateway.Status);
+                EntitySms sms = new EntitySms("da solo", DateTime.Now, PhoneNumber.NoNumber, new PhoneNumber("3331234567"), 100, EntitySms.TipoSms.In_Uscita);
+                gateway.SendSms(ref sms);
+                Assert.True(modem.Prints("SENT +393331234567 da solo"));
+                gateway.Stop();
+                Assert.Equal(StatusValues.Stopped, gateway.Status);
+                gateway.Dispose();
+
+                RoundRobinNewISmsSender roundRobin = new RoundRobinNewISmsSender();
+                roundRobin.Add(gateway);
+                roundRobin.Start();
+                Assert.Equal(StatusValues.Started, roundRobin.Status);
+                sms = new EntitySms("in giro", DateTime.Now, PhoneNumber.NoNumber, new PhoneNumber("3331234567"), 100, EntitySms.TipoSms.In_Uscita);
+                roundRobin.SendSms(ref sms);
+                Assert.True(modem.Prints("SENT +393331234567 in giro"));
+                roundRobin.Stop();
+                Assert.Equal(StatusValues.Stopped, gateway.Status);
+            }
+        }
+
+        [Fact]
+        public void ASendThatFailsAfterTheDequeueIsReportedToTheCommander()
+        {
+            using (Harness h = new Harness(m_services, 0, "DIRECT_FOWARD", "", new FailingSender()))
+            {
+                Services.Db.SecureExecuteSQL("INSERT INTO sms_uscita (destinatario, testo, data) VALUES ('3331234567', 'mai', NOW() - INTERVAL 1 SECOND)");
+                Assert.True(Services.WaitFor(() => Services.Count("SELECT COUNT(*) FROM sms_uscita WHERE erroreInvio AND tentativi > 0") == 1));
+            }
+        }
+
+        /// <summary>
+        /// A sender that is always ready and whose every send throws InvalidOperationException.
+        /// </summary>
+        private class FailingSender : ISmsSender
+        {
+            public event StatusChanged NetStatusChanged { add { } remove { } }
+            public event StatusChanged ModemLinkStatusChanged { add { } remove { } }
+            public event StatusChanged ModemStatusChanged { add { } remove { } }
+            public NetworkStatusValues NetworkStatus { get { return NetworkStatusValues.Registered; } }
+            public ModemLinkStatusValues ModemLinkStatus { get { return ModemLinkStatusValues.Connected; } }
+            public ModemStatusValues ModemStatus { get { return ModemStatusValues.OK; } }
+            public StatusValues Status { get { return StatusValues.Stopped; } }
+            public string ModemID { get { return ""; } }
+            public PhoneNumber ModemPhoneNumber { get; set; }
+            public bool SendEnabled { get; set; }
+            public ulong SmsSent { get { return 0; } }
+            public void Start() { }
+            public void Stop() { }
+            public int SendSms(ref EntitySms sms) { throw new InvalidOperationException(); }
+            public object Clone() { return this; }
+            public void Dispose() { }
         }
 
         [Fact]
