@@ -57,7 +57,7 @@ namespace SmsServer.Tests
             SimSettings sim = ConfigReader.GetSims(config.SimConfig)[0];
             Assert.Equal("+393330000000", sim.Number.CompleteNumber);
             Assert.Equal("", sim.CallService);
-            Assert.Equal("2", ConfigReader.GetSims(config.SimConfig)[1].ID);
+            Assert.Equal("2", config.SimConfig[1]["ID"]);
         }
 
         [Fact]
