@@ -48,7 +48,7 @@ namespace SmsServer
 
         /// <summary>
         /// Shared by the commander event handlers and the worker threads; every access locks on the
-        /// queue itself, and the same lock surrounds every Set and Reset of m_smsToSentMutex so the
+        /// queue itself, and the same lock surrounds every Set and Reset of m_smsToSendEvent so the
         /// event state follows the count.
         /// </summary>
         private Queue<KeyValuePair<ICommanderSender, EntitySms>> m_smsToSendQueue;
@@ -57,7 +57,7 @@ namespace SmsServer
         /// Signaled means workers may try to dequeue; it stays set while items remain, so several
         /// workers can pass at once.
         /// </summary>
-        private ManualResetEvent m_smsToSentMutex;
+        private ManualResetEvent m_smsToSendEvent;
         /// <summary>
         /// Volatile so that workers see Stop's write without taking a lock.
         /// </summary>
@@ -99,19 +99,17 @@ namespace SmsServer
 
             m_smsToSendQueue = new Queue<KeyValuePair<ICommanderSender, EntitySms>>();
             m_smsLoopExit = false;
-            m_smsToSentMutex = new ManualResetEvent(false);
+            m_smsToSendEvent = new ManualResetEvent(false);
 
             foreach (System.Collections.Hashtable gatewayConfig in config.GatewayConfigs)
             {
                 AddGateway(gatewayConfig);
             }
 
-            ILogger logger;
             ICommander commander;
             foreach (System.Collections.Hashtable commanderConfig in config.CommanderConfig)
             {
-                logger = m_logger;
-                commander = Configuration.ConfigReader.GetCommander(commanderConfig, logger, m_db);
+                commander = Configuration.ConfigReader.GetCommander(commanderConfig, m_logger, m_db);
                 // A commander that is both receiver and sender goes into both collections, so
                 // these two checks are independent.
                 if (commander is ICommanderReceiver)
@@ -146,10 +144,9 @@ namespace SmsServer
         {
             while (!m_smsLoopExit)
             {
-                EntitySms quartetta = null;
-                ICommanderSender quintetta = null;
-                KeyValuePair<ICommanderSender, EntitySms>? quintupla;
-                quintupla = null;
+                EntitySms sms = null;
+                ICommanderSender commander = null;
+                KeyValuePair<ICommanderSender, EntitySms>? pair = null;
 
                 try
                 {
@@ -157,7 +154,7 @@ namespace SmsServer
 
                     // Blocks until CheckSendAvailable or an earlier dequeue leaves the event
                     // signaled.
-                    m_smsToSentMutex.WaitOne();
+                    m_smsToSendEvent.WaitOne();
 
                     // Thrown deliberately so that this case shares the catch below with an
                     // empty-queue dequeue.
@@ -169,29 +166,29 @@ namespace SmsServer
                         // Queue<T>.Dequeue throws InvalidOperationException when the queue is
                         // empty. That happens when several workers pass the gate for a single
                         // item, and the catch below handles it.
-                        quintupla = m_smsToSendQueue.Dequeue();
+                        pair = m_smsToSendQueue.Dequeue();
                         // Reset inside the lock so that a concurrent commander_SendSms, whose
                         // CheckSendAvailable must wait for this lock, sets the event again after
                         // this Reset.
                         if (m_smsToSendQueue.Count == 0)
-                            m_smsToSentMutex.Reset();
+                            m_smsToSendEvent.Reset();
                     }
                     
-                    quartetta = quintupla.Value.Value;
-                    quintetta = quintupla.Value.Key;
+                    sms = pair.Value.Value;
+                    commander = pair.Value.Key;
 
-                    if (quartetta == null || quintetta == null)
+                    if (sms == null || commander == null)
                     {
                         Console.WriteLine("Dequeued null SMS!");
                         break;
                     }
 
-                    Console.WriteLine("SMS dequeued." + quartetta.ToString().Replace("\n\r", " - "));
+                    Console.WriteLine("SMS dequeued." + sms.ToString().Replace("\n\r", " - "));
 
                     // The SMS goes by ref, so the instance that reaches SendComplete is whatever
-                    // the round robin left in quartetta.
-                    int count = m_gwnRR.SendSms(ref quartetta);
-                    quintetta.SendComplete(quartetta, count);
+                    // the round robin left in sms.
+                    int count = m_gwnRR.SendSms(ref sms);
+                    commander.SendComplete(sms, count);
 
                 }
                 catch (InvalidOperationException e)
@@ -201,8 +198,8 @@ namespace SmsServer
                     // already dequeued failed in the send or in SendComplete, and its commander is
                     // told so.
                     CheckSendAvailable();
-                    if (quartetta != null)
-                        quintetta.SendFailed(quartetta, FailureCause.Unknown, e);
+                    if (sms != null)
+                        commander.SendFailed(sms, FailureCause.Unknown, e);
                     else
                         Console.WriteLine("Impossibile effettuare il dequeue!");
                 }
@@ -210,19 +207,19 @@ namespace SmsServer
                 {
                     // Network registration and congestion errors are reported as Network causes, a
                     // disconnected modem as Modem, and anything else as Unknown.
-                    quintetta.SendFailed(quartetta, FailureCause.Network, e);
+                    commander.SendFailed(sms, FailureCause.Network, e);
                 }
                 catch (ModemNotConnectedException e)
                 {
-                    quintetta.SendFailed(quartetta, FailureCause.Modem, e);
+                    commander.SendFailed(sms, FailureCause.Modem, e);
                 }
                 catch (NetworkCongestionException e)
                 {
-                    quintetta.SendFailed(quartetta, FailureCause.Network, e);
+                    commander.SendFailed(sms, FailureCause.Network, e);
                 }
                 catch (Exception e)
                 {
-                    quintetta.SendFailed(quartetta, FailureCause.Unknown, e);
+                    commander.SendFailed(sms, FailureCause.Unknown, e);
                 }
             }
         }
@@ -236,9 +233,9 @@ namespace SmsServer
             lock (m_smsToSendQueue)
             {
                 if (m_smsToSendQueue.Count > 0 && m_gwnRR.ModemStatus == ModemStatusValues.OK)
-                    m_smsToSentMutex.Set();
+                    m_smsToSendEvent.Set();
                 else
-                    m_smsToSentMutex.Reset();
+                    m_smsToSendEvent.Reset();
             }
         }
 
@@ -313,11 +310,9 @@ namespace SmsServer
                                     // each number in that SIM's CheckCallNumbers.
                                     if (sim.CheckCallNumbers != "")
                                     {
-                                        string[] numbers;
                                         // "a,b" gives MakeCall("a") then MakeCall("b"). Pieces are
                                         // not trimmed, so "a, b" dials " b".
-                                        numbers = sim.CheckCallNumbers.Split(',');
-                                        foreach (string number in numbers)
+                                        foreach (string number in sim.CheckCallNumbers.Split(','))
                                         {
                                             gatewayModem.MakeCall(number);
                                         }
@@ -515,15 +510,13 @@ namespace SmsServer
         /// </summary>
         private void m_gwnRR_ModemStatusChanged(object sender, object status)
         {
-            ModemStatusValues statusV = (ModemStatusValues)status;
-            m_logger.LogEvents(new LogDebugEvent("Round robin status changed: " + statusV.ToString()));
+            m_logger.LogEvents(new LogDebugEvent("Round robin status changed: " + status));
 
             CheckSendAvailable();
 
             if (m_gwnRR.Status == StatusValues.Started && m_gwnRR.ActiveModemsCount == 0)
             {
-                Exception e = new NoGatewayAvailableException();
-                m_logger.LogEvents(new LogFatalErrorEvent("Nessun gatway attivo per l'invio", e));
+                m_logger.LogEvents(new LogFatalErrorEvent("Nessun gatway attivo per l'invio", new NoGatewayAvailableException()));
                 mail.Send("Nessun gatway attivo per l'invio");
             }
         }
@@ -547,8 +540,7 @@ namespace SmsServer
             {
                 if (m_gwnRR.Contains((ISmsSender)gateway))
                 {
-                    ISmsSender senderGateway = (ISmsSender)gateway;
-                    m_gwnRR.Remove(senderGateway);
+                    m_gwnRR.Remove((ISmsSender)gateway);
 
                     restartedOut = RestartGateway(ref gateway);
 
@@ -567,8 +559,7 @@ namespace SmsServer
             {
                 if (m_receiverGateways.Contains((ISmsReceiver)MyGateway))
                 {
-                    ISmsReceiver receiverGateway = (ISmsReceiver)gateway;
-                    m_receiverGateways.Remove(receiverGateway);
+                    m_receiverGateways.Remove((ISmsReceiver)gateway);
 
                     
                     // Skips a second restart when the sender branch already restarted this
