@@ -28,10 +28,10 @@ namespace SmsServer.Commander.MySql
         private const string SQLUERROREINVIO = "UPDATE % SET inviato = FALSE, " +
             "invioInCorso = FALSE, " +
             "erroreInvio = TRUE, tentativi= tentativi + 1 WHERE ID=";
-        private const string SQLSPRIORITA = "SELECT tentativi FROM % d WHERE ID = ";
+        private const string SQLSTENTATIVI = "SELECT tentativi FROM % d WHERE ID = ";
         private const string SQLUPRIORITAINVIO = "UPDATE % SET priorita = priorita - 1 WHERE priorita > 0 AND ID = ";
         private const string SQLUINVIOINCORSO = "UPDATE % SET invioInCorso = TRUE WHERE ID = ";
-        private const string SQLIDAINVIARE = "INSERT INTO % (destinatario, testo, mittente, data) VALUES('{0}','{1}','{2}','{3}')";
+        private const string SQLIRICEVUTI = "INSERT INTO % (destinatario, testo, mittente, data) VALUES('{0}','{1}','{2}','{3}')";
         private const string SQLURICEVUTI = "UPDATE % SET letto = TRUE WHERE ID = ";
         private const string SQLQNEWINUSCITA = "SELECT COUNT(ID) " +
            "FROM % WHERE inviato = FALSE " +
@@ -48,7 +48,7 @@ namespace SmsServer.Commander.MySql
         private string m_sqlqinuscita;
         private string m_sqluinviati;
         private string m_sqluerroreinvio;
-        private string m_sqlspriorita;
+        private string m_sqlstentativi;
         private string m_sqluprioritainvio;
         private string m_sqliricevuti;
         private string m_sqluricevuti;
@@ -71,11 +71,11 @@ namespace SmsServer.Commander.MySql
                 m_sqluinviati = SQLUINVIATI.Replace("%", value.NomeTabellaSmsInUscita);
                 m_sqluinvioincorso = SQLUINVIOINCORSO.Replace("%", value.NomeTabellaSmsInUscita);
                 m_sqluerroreinvio = SQLUERROREINVIO.Replace("%", value.NomeTabellaSmsInUscita);
-                m_sqlspriorita = SQLSPRIORITA.Replace("%", value.NomeTabellaSmsInUscita);
+                m_sqlstentativi = SQLSTENTATIVI.Replace("%", value.NomeTabellaSmsInUscita);
                 m_sqluprioritainvio = SQLUPRIORITAINVIO.Replace("%", value.NomeTabellaSmsInUscita);
                 m_sqlqnewinuscita = SQLQNEWINUSCITA.Replace("%", value.NomeTabellaSmsInUscita) + m_numeroTentativiInvio;
                 m_sqluricevuti = SQLURICEVUTI.Replace("%", value.NomeTabellaSmsInEntrata);
-                m_sqliricevuti = SQLIDAINVIARE.Replace("%", value.NomeTabellaSmsInEntrata);
+                m_sqliricevuti = SQLIRICEVUTI.Replace("%", value.NomeTabellaSmsInEntrata);
                 m_sqlqnewid = SQLQNEWID.Replace("%", value.NomeTabellaSmsInEntrata);
                 m_sqlqnumerinonautorizzati= SQLNUMERINONAUTORIZZATI.Replace("%", value.NomeTabellaNumeriNonAutorizzati);
 
@@ -102,7 +102,7 @@ namespace SmsServer.Commander.MySql
            
             m_db = db;
 
-            m_tmrCheckTable = new System.Timers.Timer((double)nomiTabelleDB.TempoAggiornamentoLettura);
+            m_tmrCheckTable = new System.Timers.Timer(nomiTabelleDB.TempoAggiornamentoLettura);
             m_tmrCheckTable.Elapsed += new ElapsedEventHandler(m_tmrCheckTable_Elapsed);
             m_logger.LogEvents(new LogDebugEvent("Commander inizializzato", GetType()));
             m_status = CommanderStatusValues.Stopped;
@@ -118,7 +118,7 @@ namespace SmsServer.Commander.MySql
             try
             {
                 //Controlla esistenza sms da inviare
-                if ((long)m_db.GetScalar(m_sqlqnewinuscita) > (long)0)
+                if ((long)m_db.GetScalar(m_sqlqnewinuscita) > 0)
                 {
                     List<EntitySms> sms = LeggiMessaggiDaInviare();
 
@@ -138,7 +138,7 @@ namespace SmsServer.Commander.MySql
             }
             catch (Exception ex)
             {
-                m_logger.LogEvents(new LogFatalErrorEvent("Errore durante il controllo di nuovi sms da inviare:" + ex.Message.ToString(), ex));
+                m_logger.LogEvents(new LogFatalErrorEvent("Errore durante il controllo di nuovi sms da inviare:" + ex.Message, ex));
             }
 
             if (m_status == CommanderStatusValues.Started)
@@ -218,7 +218,7 @@ namespace SmsServer.Commander.MySql
             {
                 m_db.SecureExecuteSQL(m_sqluerroreinvio + sms.ID);
 
-                int tentativi = (byte)m_db.GetScalar(m_sqlspriorita + sms.ID);
+                int tentativi = (byte)m_db.GetScalar(m_sqlstentativi + sms.ID);
 
                 if (tentativi <= m_numeroTentativiInvio)
                 {
@@ -276,7 +276,7 @@ namespace SmsServer.Commander.MySql
 
         public byte Priority
         {
-            get { return (byte)1; }
+            get { return 1; }
         }
 
         CommanderStatusValues m_status;

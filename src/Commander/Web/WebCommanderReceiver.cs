@@ -51,11 +51,11 @@ namespace SmsServer.Commander.Web
                 {
                     if (w.Response != null)
                         w.Response.Close();//Anche la risposta di errore va chiusa
-                    m_logger.LogEvents(new LogNormalErrorEvent("L'url " + url + " non è raggiungibile. sms.ID=" + sms.ID + ". Errore=" + w.Message.ToString(), w));
+                    m_logger.LogEvents(new LogNormalErrorEvent("L'url " + url + " non è raggiungibile. sms.ID=" + sms.ID + ". Errore=" + w.Message, w));
                 }
                 catch (Exception ex)
                 {
-                    m_logger.LogEvents(new LogNormalErrorEvent("Errore durante la ricezione.Url: " + url + ". sms.ID=" + sms.ID + ". Errore=" + ex.Message.ToString(),ex));
+                    m_logger.LogEvents(new LogNormalErrorEvent("Errore durante la ricezione.Url: " + url + ". sms.ID=" + sms.ID + ". Errore=" + ex.Message,ex));
                 }
             }
             else

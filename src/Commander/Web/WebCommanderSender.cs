@@ -135,8 +135,7 @@ namespace SmsServer.Commander.Web
 						Timer t = null;
 						if (Timeout > 0 && Timeout < int.MaxValue)
 						{
-							TimerCallback t_callback = new TimerCallback(SendTimeout);
-							t = new Timer(t_callback, new object[] { entitySms, response }, Timeout, System.Threading.Timeout.Infinite);
+							t = new Timer(SendTimeout, new object[] { entitySms, response }, Timeout, System.Threading.Timeout.Infinite);
 						}
 						m_sms_request_hash_mutex.WaitOne();
 						m_sms_request_hash[entitySms.ObjectGuid] = new object[] { response, t };
