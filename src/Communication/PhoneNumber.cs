@@ -53,7 +53,7 @@ namespace SmsServer.Communication
                 {
                     return m_customNumber;
                 }
-                return "+" + ((int)m_internationalPrefix).ToString() + m_operatorPrefix.ToString() + m_number.ToString();
+                return "+" + ((int)m_internationalPrefix).ToString() + m_operatorPrefix + m_number;
             }
         }
         #endregion
@@ -92,9 +92,9 @@ namespace SmsServer.Communication
                 return false;
             }
             
-            Regex m_phoneNumberRegex = new Regex(PHONE_NUMBER_REGEX);
+            Regex phoneNumberRegex = new Regex(PHONE_NUMBER_REGEX);
 
-            Match m = m_phoneNumberRegex.Match(number);
+            Match m = phoneNumberRegex.Match(number);
             return m.Success;
         }
 

@@ -28,14 +28,14 @@ namespace SmsServer.Communication
             {
                 if (m_network_operator != MobileNetworkOperatorCode.NoOperator && x is NewModemSmsGateway && y is NewModemSmsGateway)
                 {
-                    NewModemSmsGateway gate = (NewModemSmsGateway) x;
+                    NewModemSmsGateway gateX = (NewModemSmsGateway) x;
                     NewModemSmsGateway gateY = (NewModemSmsGateway) y;
-                    if (x.ModemStatus == y.ModemStatus && x.NetworkStatus == y.NetworkStatus && gate.SIMOperator == gateY.SIMOperator)
+                    if (x.ModemStatus == y.ModemStatus && x.NetworkStatus == y.NetworkStatus && gateX.SIMOperator == gateY.SIMOperator)
                     {
                         return (int) (x.SmsSent - y.SmsSent);
                     }
 
-                    if (x.ModemStatus == ModemStatusValues.OK && x.NetworkStatus == NetworkStatusValues.Registered && gate.SIMOperator == m_network_operator)
+                    if (x.ModemStatus == ModemStatusValues.OK && x.NetworkStatus == NetworkStatusValues.Registered && gateX.SIMOperator == m_network_operator)
                     {
                         return -1;
                     }
@@ -604,7 +604,7 @@ namespace SmsServer.Communication
 
         public int Count
         {
-            get { return (m_WhiteList.Count + m_BlackList.Count); ; }
+            get { return (m_WhiteList.Count + m_BlackList.Count); }
         }
 
         public int ActiveModemsCount

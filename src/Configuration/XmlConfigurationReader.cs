@@ -129,8 +129,7 @@ namespace SmsServer.Configuration
             string name = xml.Name;
             while (xml.Read() && xml.Name != name)
             {
-                XmlNodeType TNode = xml.NodeType;
-                if (TNode == XmlNodeType.Element)
+                if (xml.NodeType == XmlNodeType.Element)
                 {
                     conf.Add(xml.Name, xml.ReadString());
                 }

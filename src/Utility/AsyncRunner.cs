@@ -87,8 +87,6 @@ namespace SmsServer.Utility
 
         private void ThreadStart(object method)
         {
-            bool bStarted = false;
-            object lck = new object();
             MethodContainer mc = (MethodContainer)method;
             try
             {
@@ -114,15 +112,6 @@ namespace SmsServer.Utility
                     ErrorReceived(mc.FunctionParameter, ex);
                 }
             }
-            lock (lck)
-            {
-                if (bStarted)
-                {
-                    return;
-                }
-                bStarted = true;
-            }
-
             try
             {
                 Timer tmr = mc.ThreadTimer;
